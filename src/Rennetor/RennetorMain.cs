@@ -726,7 +726,7 @@ namespace Rennetor
                             for (int j = processorStartFrom; j < Math.Min(processorStartFrom + ncorePerNUMA, processorEndFrom); j++)
                             {
                                 tempStr = tempStr + procList;
-                                if (j < Math.Min(processorStartFrom + ncorePerNUMA, processorEndFrom) - 1)
+                                if (j < processorEndFrom - 1)
                                 {
                                     tempStr = tempStr + ",";
                                 }
