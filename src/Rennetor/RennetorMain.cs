@@ -96,13 +96,15 @@ namespace Rennetor
         private static void SetBrowserEmulationFeatureControlKey()
         {
             string keyName = @"Software\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION";
-            RegistryKey key = Registry.CurrentUser.CreateSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree);
-            string appName = AppDomain.CurrentDomain.FriendlyName;
-            try
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
-                key.SetValue(appName, (UInt32)11000, RegistryValueKind.DWord);
+                string appName = AppDomain.CurrentDomain.FriendlyName;
+                try
+                {
+                    key.SetValue(appName, (UInt32)11000, RegistryValueKind.DWord);
+                }
+                catch (Exception) { }
             }
-            catch (Exception) { }
         }
 
         /// <summary>
@@ -202,6 +204,7 @@ namespace Rennetor
             IntPtr f = GetProcAddress(p, @"getNumberOfProcessors");
             if (f == IntPtr.Zero)
             {
+                FreeLibrary(p);
                 return Environment.ProcessorCount;
             }
             getNumberOfProcessors func = Marshal.GetDelegateForFunctionPointer(f, typeof(getNumberOfProcessors)) as getNumberOfProcessors;
@@ -231,6 +234,7 @@ namespace Rennetor
             IntPtr f = GetProcAddress(p, @"getNumberOfGroups");
             if (f == IntPtr.Zero)
             {
+                FreeLibrary(p);
                 return 1;
             }
             getNumberOfGroups func = Marshal.GetDelegateForFunctionPointer(f, typeof(getNumberOfGroups)) as getNumberOfGroups;
@@ -346,19 +350,21 @@ namespace Rennetor
                 FileInfo fileinfo = new FileInfo(prefsDir + @"\rennetor.prefs");
                 if (fileinfo.Exists)
                 {
-                    StreamReader str = new StreamReader(fileinfo.FullName);
-                    string line = null;
-                    while ((line = str.ReadLine()) != null)
+                    using (StreamReader str = new StreamReader(fileinfo.FullName))
                     {
-                        // Checked first because the "active" key also contains the plain name and
-                        // would otherwise be taken as the value.
-                        if (line.Contains(prefName + "active"))
+                        string line = null;
+                        while ((line = str.ReadLine()) != null)
                         {
-                            act = line.Split('=')[1].StartsWith("on");
-                        }
-                        else if (line.Contains(prefName))
-                        {
-                            np = line.Split('=')[1];
+                            // Checked first because the "active" key also contains the plain name and
+                            // would otherwise be taken as the value.
+                            if (line.Contains(prefName + "active"))
+                            {
+                                act = line.Split('=')[1].StartsWith("on");
+                            }
+                            else if (line.Contains(prefName))
+                            {
+                                np = line.Split('=')[1];
+                            }
                         }
                     }
                 }
@@ -774,7 +780,7 @@ namespace Rennetor
                 {
                     Environment.SetEnvironmentVariable("KMP_AFFINITY", "warnings");
                 }
-                else if (!kmpAffinity.ToLowerInvariant().Contains("warnings"))
+                else if (!("," + kmpAffinity.ToLowerInvariant() + ",").Contains(",warnings,"))
                 {
                     Environment.SetEnvironmentVariable("KMP_AFFINITY", "warnings," + kmpAffinity);
                 }

@@ -24,13 +24,6 @@ namespace Rennetor.Tests
 
         readonly Dictionary<string, string> saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
         readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-        string prefsDir;
-
-        public SetEnvironmentTests()
-        {
-            prefsDir = root;
-        }
-
         public void Dispose()
         {
             foreach (var v in saved)
@@ -46,11 +39,9 @@ namespace Rennetor.Tests
             return (T)typeof(RennetorMain).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
         }
 
-        /// <summary>A new folder each time: SetEnvironment leaves the prefs it read open.</summary>
         void Prefs(params string[] lines)
         {
-            prefsDir = Directory.CreateDirectory(Path.Combine(root, Guid.NewGuid().ToString("N"))).FullName;
-            File.WriteAllLines(Path.Combine(prefsDir, "rennetor.prefs"), lines);
+            File.WriteAllLines(Path.Combine(root, "rennetor.prefs"), lines);
         }
 
         /// <summary>Sets the environment to the given NAME=value pairs (split by ';') only, then runs SetEnvironment.</summary>
@@ -64,7 +55,7 @@ namespace Rennetor.Tests
             {
                 Environment.SetEnvironmentVariable(pair.Split('=')[0], pair.Split('=')[1]);
             }
-            RennetorMain.SetEnvironment(args.Concat(new[] { "-prefsdir", prefsDir }).ToArray());
+            RennetorMain.SetEnvironment(args.Concat(new[] { "-prefsdir", root }).ToArray());
         }
 
         static string Get(string name)
