@@ -24,6 +24,7 @@ namespace Rennetor.Tests
 
         readonly Dictionary<string, string> saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
         readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+
         public void Dispose()
         {
             foreach (var v in saved)
