@@ -341,10 +341,10 @@ namespace Rennetor
         /// Scans rennetor.prefs for "name=value" lines. The value is returned only if a matching
         /// "...active" line starts with "on"; otherwise the result is null.
         /// </summary>
-        private static string GetNpFromPreferences(string prefsDir, string prefName)
+        private static string GetPreference(string prefsDir, string prefName)
         {
             bool act = false;
-            string np = null;
+            string value = null;
             try
             {
                 FileInfo fileinfo = new FileInfo(prefsDir + @"\rennetor.prefs");
@@ -363,7 +363,7 @@ namespace Rennetor
                             }
                             else if (line.Contains(prefName))
                             {
-                                np = line.Split('=')[1];
+                                value = line.Split('=')[1];
                             }
                         }
                     }
@@ -372,9 +372,9 @@ namespace Rennetor
             catch (Exception) { }
             if (!act)
             {
-                np = null;
+                value = null;
             }
-            return np;
+            return value;
         }
 
         /// <summary>
@@ -489,7 +489,7 @@ namespace Rennetor
 
             if (np == null)
             {
-                np = GetNpFromPreferences(prefsDir, "cluster.processor.numberofprocessors");
+                np = GetPreference(prefsDir, "cluster.processor.numberofprocessors");
             }
             // An empty np falls through to the environment and hardware defaults, same as null.
             if (np != null && np.Length > 0)
@@ -621,7 +621,7 @@ namespace Rennetor
 
             if (nnsock == null)
             {
-                nnsock = GetNpFromPreferences(prefsDir, "cluster.processor.numberofsockets");
+                nnsock = GetPreference(prefsDir, "cluster.processor.numberofsockets");
             }
             if (nnsock != null)
             {
@@ -807,7 +807,7 @@ namespace Rennetor
             // than 8 threads use "native" and 8 or more use "scalable".
             if (allocator == null)
             {
-                allocator = GetNpFromPreferences(prefsDir, "cluster.processor.alloc");
+                allocator = GetPreference(prefsDir, "cluster.processor.alloc");
             }
             if (allocator == null)
             {
