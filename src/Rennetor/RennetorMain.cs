@@ -703,7 +703,7 @@ namespace Rennetor
                         // already accumulated for the skipped groups.
                         if (procTypeEachNUMA <= processorStartTo)
                         {
-                            int procgnum = (int)(processorStartTo / procTypeEachNUMA);
+                            int procgnum = processorStartTo / procTypeEachNUMA;
                             newprocoffset = procoffset * procgnum;
                             nextGroupStart = procTypeEachNUMA * (procgnum + 1);
                         }
