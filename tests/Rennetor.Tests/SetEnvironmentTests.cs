@@ -93,6 +93,7 @@ namespace Rennetor.Tests
             Run("CCP_NODES=" + Environment.MachineName + " 100000", "-nnhost", "1");
             Assert.Equal("1", Get("OMP_NUM_THREADS"));
         }
+
         [Fact]
         public void NumaSetsPinThreadsThroughKmpAffinityProclist()
         {
